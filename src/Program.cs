@@ -684,7 +684,7 @@ namespace Solvorio.Updater
             dlgUpdate.ReportProgress(0, "Closing Processes...");
 
             var processes = Process.GetProcessesByName("Sib");
-            var proc = processes.FirstOrDefault(p => Path.GetDirectoryName(p.MainModule.FileName).TrimEnd('\\').ToLower() == appPath.TrimEnd('\\').ToLower());
+            var proc = processes.FirstOrDefault(p => Path.GetDirectoryName(p.MainModule.FileName).TrimEnd(Path.DirectorySeparatorChar).ToLower() == appPath.TrimEnd(Path.DirectorySeparatorChar).ToLower());
             if (proc != null)
             {
                 var exited = proc.WaitForExit(2000);
@@ -950,10 +950,10 @@ namespace Solvorio.Updater
             string launchApp = args.FirstOrDefault(a => a.ToLower().StartsWith("-launch="))?.Replace("-launch=", "");
             string appPath = AppDomain.CurrentDomain.BaseDirectory;
             string targetPath = args.FirstOrDefault(a => a.ToLower().StartsWith("-target="))?.Replace("-target=", "") ?? ".";
-            if (!targetPath.EndsWith(@"\"))
-                targetPath += @"\";
-            targetPath = Uri.UnescapeDataString(new Uri(new Uri(appPath), targetPath).AbsolutePath).Replace("/", @"\");
-            string downloadPath = Path.Combine(targetPath, @"update\");
+            if (!targetPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                targetPath += Path.DirectorySeparatorChar;
+            targetPath = Uri.UnescapeDataString(new Uri(new Uri(appPath), targetPath).AbsolutePath).Replace("/", Path.DirectorySeparatorChar.ToString());
+            string downloadPath = Path.Combine(targetPath, "update" + Path.DirectorySeparatorChar);
             if (args.Contains("-force") || args.Contains("-recursive"))
             {
                 fromDb = true;
@@ -970,10 +970,10 @@ namespace Solvorio.Updater
             DatabaseInfo.UserId = "sa";
             if (!string.IsNullOrEmpty(dbPassword))
                 DatabaseInfo.Password = dbPassword;
-            DatabaseInfo.RestoreFilePath = Uri.UnescapeDataString(new Uri(new Uri(downloadPath), restoreFile).AbsolutePath).Replace("/", @"\");
-            string dbDataPath = dataPath == null ? null : Uri.UnescapeDataString(new Uri(new Uri(appPath), dataPath).AbsolutePath).Replace("/", @"\");
-            if (dbDataPath != null && !dbDataPath.EndsWith(@"\"))
-                dbDataPath += @"\";
+            DatabaseInfo.RestoreFilePath = Uri.UnescapeDataString(new Uri(new Uri(downloadPath), restoreFile).AbsolutePath).Replace("/", Path.DirectorySeparatorChar.ToString());
+            string dbDataPath = dataPath == null ? null : Uri.UnescapeDataString(new Uri(new Uri(appPath), dataPath).AbsolutePath).Replace("/", Path.DirectorySeparatorChar.ToString());
+            if (dbDataPath != null && !dbDataPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                dbDataPath += Path.DirectorySeparatorChar;
             DatabaseInfo.DataPath = dbDataPath;
             DatabaseInfo.ShouldBeRestore = dbRestore;
             DatabaseInfo.ShouldBeCreate = dbCreate;
@@ -1051,7 +1051,7 @@ namespace Solvorio.Updater
                             else
                             {
                                 string srcFolder = sourceFolder.EndsWith(projectName) ? sourceFolder : Path.Combine(sourceFolder, projectName);
-                                srcFolder = Uri.UnescapeDataString(new Uri(new Uri(targetPath), srcFolder).AbsolutePath).Replace("/", @"\");
+                                srcFolder = Uri.UnescapeDataString(new Uri(new Uri(targetPath), srcFolder).AbsolutePath).Replace("/", Path.DirectorySeparatorChar.ToString());
                                 if (!Directory.Exists(srcFolder))
                                     throw new Exception("Source path not exists: " + srcFolder);
 
@@ -1101,7 +1101,7 @@ namespace Solvorio.Updater
                     if (launchApp != null)
                     {
                         dlgUpdate.ReportProgress(0, "Updating Done. Starting application...");
-                        System.Diagnostics.Process.Start(Uri.UnescapeDataString(new Uri(new Uri(targetPath), launchApp).AbsolutePath).Replace("/", @"\"), "");
+                        System.Diagnostics.Process.Start(Uri.UnescapeDataString(new Uri(new Uri(targetPath), launchApp).AbsolutePath).Replace("/", Path.DirectorySeparatorChar.ToString()), "");
                     }
                     else
                         dlgUpdate.ReportProgress(0, "Updating Done");
@@ -1147,8 +1147,8 @@ namespace Solvorio.Updater
                     try
                     {
                         string updateFileFileName = targetPath;
-                        if (updateFileFileName.LastIndexOf('\\') < updateFileFileName.Length - 1)
-                            updateFileFileName += @"\";
+                        if (updateFileFileName.LastIndexOf(Path.DirectorySeparatorChar) < updateFileFileName.Length - 1)
+                            updateFileFileName += Path.DirectorySeparatorChar;
 
                         sw = File.CreateText(updateFileFileName + @"Updater.log");
                         string headText = "Update log file; Log Date: " + DateTime.Now.ToString() + " Pattern: " + PATTERN;
