@@ -1,12 +1,28 @@
 """Runs Updater.exe with Mono as a user would, on the X display that xvfb-run gives the tests."""
+import json
+import shutil
+import socket
+import sqlite3
 import subprocess
+import sys
 import time
 from pathlib import Path
+from types import SimpleNamespace
 
 import pytest
 
 ROOT = Path(__file__).resolve().parent.parent
 UPDATER = ROOT / 'src' / 'bin' / 'Release' / 'Updater.exe'
+ASSEMBLIES = [ROOT / 'stubs' / name / 'bin' / 'Release' / (name + '.dll')
+              for name in ('Solvorio.AccessControl', 'Solvorio.Common')]
+APP_CONFIG = """<configuration>
+  <Assemblies>
+    <Assembly name="Solvorio.Common" />
+    <Assembly name="Solvorio.AccessControl" class="Solvorio.AccessControl.AccessMg" />
+  </Assemblies>
+</configuration>
+"""
+PASSWORD = 'Secret#1'
 
 
 def find_window(name, timeout=60):
@@ -43,3 +59,39 @@ def run_to_error(error, *args, **kwargs):
     subprocess.run(['xdotool', 'key', 'Return'], check=True)
     _, err = proc.communicate(timeout=60)
     return proc.returncode, err
+
+
+def make_app(folder):
+    """An application folder as the application's package leaves it: app.config and the assemblies."""
+    folder.mkdir(parents=True, exist_ok=True)
+    (folder / 'app.config').write_text(APP_CONFIG)
+    for assembly in ASSEMBLIES:
+        shutil.copy(assembly, folder)
+    return folder
+
+
+@pytest.fixture
+def sqlserver(tmp_path):
+    """The SQL Server stand-in on a free loopback port."""
+    with socket.socket() as s:
+        s.bind(('127.0.0.1', 0))
+        port = s.getsockname()[1]
+    data = tmp_path / 'sqldata'
+    proc = subprocess.Popen([sys.executable, str(ROOT / 'stubs' / 'sqlserver' / 'sqlserver.py'),
+                             '--port', str(port), '--data', str(data), '--password', PASSWORD])
+    for _ in range(100):
+        try:
+            socket.create_connection(('127.0.0.1', port)).close()
+            break
+        except OSError:
+            time.sleep(0.1)
+
+    def database(name):
+        """The SQLite file that holds a database, read as the tests check what the program stored."""
+        path = json.loads((data / 'catalog.json').read_text()).get(name)
+        return path and sqlite3.connect(path)
+
+    yield SimpleNamespace(args=['-db-server=127.0.0.1,%d' % port, '-db-password=' + PASSWORD],
+                          database=database)
+    proc.terminate()
+    proc.wait()
