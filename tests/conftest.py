@@ -6,6 +6,7 @@ import sqlite3
 import subprocess
 import sys
 import time
+import zipfile
 from pathlib import Path
 from types import SimpleNamespace
 
@@ -95,3 +96,12 @@ def sqlserver(tmp_path):
                           database=database)
     proc.terminate()
     proc.wait()
+
+
+def zip_folder(folder, zip_path):
+    """An update package: the files under folder, zipped."""
+    zip_path.parent.mkdir(parents=True, exist_ok=True)
+    with zipfile.ZipFile(zip_path, 'w') as z:
+        for file in folder.rglob('*'):
+            z.write(file, file.relative_to(folder))
+    return zip_path
