@@ -186,46 +186,21 @@ class Reader:
     def unpack(self, fmt):
         return struct.unpack(fmt, self.take(struct.calcsize(fmt)))[0]
 
-    def plp(self):
-        if self.unpack('<Q') == 0xFFFFFFFFFFFFFFFF:
-            return None
-        chunks = []
-        while True:
-            size = self.unpack('<I')
-            if not size:
-                return b''.join(chunks)
-            chunks.append(self.take(size))
-
     def value(self):
-        """A parameter value with its type info (the types the client sends)."""
+        """A parameter value with its type info: the datetime, nvarchar and image that the callers send."""
         kind = self.unpack('B')
-        if kind in (0x26, 0x68, 0x6F):  # int, bit, datetime
+        if kind == 0x6F:  # datetime
             self.take(1)
-            size = self.unpack('B')
-            raw = self.take(size)
-            if not size:
-                return None
-            if kind == 0x6F:
-                return ticks_to_text(*struct.unpack('<iI', raw))
-            return int.from_bytes(raw, 'little', signed=True)
-        if kind in (0xE7, 0xA5, 0xA7):  # nvarchar, varbinary, varchar
-            size = self.unpack('<H')
-            if kind != 0xA5:
-                self.take(5)
-            if size == 0xFFFF:
-                raw = self.plp()
-            else:
-                length = self.unpack('<H')
-                raw = None if length == 0xFFFF else self.take(length)
-        elif kind in (0x63, 0x22):  # ntext, image
-            self.take(4 if kind == 0x22 else 9)
+            return ticks_to_text(*struct.unpack('<iI', self.take(8))) if self.unpack('B') else None
+        if kind == 0xE7:  # nvarchar: max length, collation, value
+            self.take(7)
+            length = self.unpack('<H')
+            return None if length == 0xFFFF else self.take(length).decode('utf-16-le')
+        if kind == 0x22:  # image: max length, value
+            self.take(4)
             length = self.unpack('<I')
-            raw = None if length == 0xFFFFFFFF else self.take(length)
-        else:
-            raise SqlError('Parameter type %02x is not supported.' % kind)
-        if raw is None or kind in (0xA5, 0x22):
-            return raw
-        return raw.decode('utf-16-le' if kind in (0xE7, 0x63) else 'latin-1')
+            return None if length == 0xFFFFFFFF else self.take(length)
+        raise SqlError('Parameter type %02x is not supported.' % kind)
 
 
 def token_done(status, count, token=0xFD, select=False):
