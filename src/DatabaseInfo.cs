@@ -71,6 +71,7 @@ namespace Solvorio.Updater
                 conn.Open();
                 var cmd = conn.CreateCommand();
                 cmd.CommandText = commandText;
+                cmd.CommandTimeout = 0;
                 cmd.Parameters.AddRange(parameters);
                 return cmd.ExecuteScalar();
             }

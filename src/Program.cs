@@ -502,6 +502,8 @@ namespace Solvorio.Updater
 
                                 var readTaskAwaiter = readTask.GetType().GetMethod("GetAwaiter").Invoke(readTask, null);
                                 read = (int)readTaskAwaiter.GetType().GetMethod("GetResult").Invoke(readTaskAwaiter, null);
+                                if (read == 0)
+                                    throw new Exception("Download of " + fileName + " ended after " + fs.Length + " of " + fileSize + " bytes");
                                 fs.Write(buffer, 0, read);
 
                                 sizeRead += read;
@@ -823,7 +825,7 @@ namespace Solvorio.Updater
                 permissionSet.AddPermission(pathPermission);
             }
 
-            if (!permissionSet.IsSubsetOf(AppDomain.CurrentDomain.PermissionSet))
+            if (!permissionSet.IsSubsetOf(AppDomain.CurrentDomain.PermissionSet) || !canWrite(appPath))
                 throw new Exception("You don't have permission to copy files in application path" + Environment.NewLine + "To solve this problem, restart the application with write access or administrator previlege");
 
             if (appConfig)
@@ -846,6 +848,20 @@ namespace Solvorio.Updater
                     }
                     catch { }
                 }
+            }
+        }
+
+        static bool canWrite(string path)
+        {
+            try
+            {
+                if (Directory.Exists(path))
+                    new FileStream(Path.Combine(path, Path.GetRandomFileName()), FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose).Close();
+                return true;
+            }
+            catch (UnauthorizedAccessException)
+            {
+                return false;
             }
         }
 

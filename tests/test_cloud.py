@@ -66,8 +66,14 @@ def test_db_zip_is_used_only_with_db_restore_once_app_config_exists(sqlserver, c
     assert sqlserver.database('Restored').execute('select Name from VersionInfo where ID = 7').fetchone() == ('from db.zip',)
 
 
-def test_missing_cloud_folder_is_shown_until_closed(cloud, tmp_path):
-    code, err = run_to_error('Path not found', '-from-cloud=nothere', '-target=' + str(tmp_path / 'target'),
-                             env=dict(os.environ, DROPBOX_ROOT=str(cloud)))
+def test_cloud_errors_are_shown_until_closed(cloud, tmp_path):
+    env = dict(os.environ, DROPBOX_ROOT=str(cloud))
+    code, err = run_to_error('Path not found', '-from-cloud=nothere', '-target=' + str(tmp_path / 'target'), env=env)
     assert code != 0
     assert 'Path not found' in err
+
+    # a file whose size is given as 4096 bytes and whose content is shorter: the download ends early
+    (cloud / 'solvorio' / 'update' / 'sib' / 'app.zip').unlink()
+    (cloud / 'solvorio' / 'update' / 'sib' / 'app.zip').symlink_to('/sys/devices/system/cpu/online')
+    code, err = run_to_error('ended after', '-from-cloud=sib', '-target=' + str(tmp_path / 'target'), env=env)
+    assert code != 0
