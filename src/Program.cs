@@ -33,10 +33,10 @@ namespace Solvorio.Updater
             List<string> doNotOverwriteFiles = new List<string>(NOTOVERWRITE_FILES.Split(';'));
             foreach (var pattern in patterns)
             {
-                var Files = Directory.GetFiles(SrcPath, pattern, recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
-                foreach (string File in Files)
+                var files = Directory.GetFiles(SrcPath, pattern, recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
+                foreach (string file in files)
                 {
-                    string fileName = Path.GetFileName(File).ToLower();
+                    string fileName = Path.GetFileName(file).ToLower();
                     if (excludeFiles.Any(i => Path.GetFileName(i).ToLower() == fileName.ToLower()))
                         continue;
 
@@ -48,26 +48,26 @@ namespace Solvorio.Updater
                         AppDomain.CurrentDomain.FriendlyName.Remove(AppDomain.CurrentDomain.FriendlyName.IndexOf(".vshost"), 7) == fileName))
                         continue;
 
-                    string dest = File.Replace(SrcPath, DstPath).Replace(@"\\", @"\");
+                    string dest = file.Replace(SrcPath, DstPath).Replace(@"\\", @"\");
                     try
                     {
-                        if ((!overwrite) && (!newerExists(File, dest)))
+                        if ((!overwrite) && (!newerExists(file, dest)))
                             continue;
 
                         if (doNotOverwriteFiles.Contains(fileName) &&
                             System.IO.File.Exists(Path.Combine(DstPath, fileName)))
                             continue;
 
-                        logs.Add(File);
+                        logs.Add(file);
                         var di = Directory.GetParent(dest);
                         if (!di.Exists)
                             di.Create();
 
-                        forcedCopy(File, dest);
+                        forcedCopy(file, dest);
                         logs.Add(" └> " + dest);
                     } catch (Exception ex)
                     {
-                        logs.Add(File);
+                        logs.Add(file);
                         logs.Add(" └> " + dest + " FAILED!");
                         throw ex;
                     }
@@ -437,8 +437,8 @@ namespace Solvorio.Updater
             existFileHash = new List<Tuple<string, string>>();
             newFileHash = new List<Tuple<string, string>>();
 
-            var entriyProp = listFolder.GetType().GetProperty("Entries");
-            var entries = entriyProp.GetValue(listFolder);
+            var entriesProp = listFolder.GetType().GetProperty("Entries");
+            var entries = entriesProp.GetValue(listFolder);
 
             foreach (var entry in (System.Collections.IEnumerable)entries)
             {
@@ -477,13 +477,13 @@ namespace Solvorio.Updater
                             .Invoke(files, new object[] { fileName, null });
 
                     var downloadTaskAwaiter = downloadTask.GetType().GetMethod("GetAwaiter").Invoke(downloadTask, null);
-                    var config = downloadTaskAwaiter.GetType().GetMethod("GetResult").Invoke(downloadTaskAwaiter, null);
+                    var download = downloadTaskAwaiter.GetType().GetMethod("GetResult").Invoke(downloadTaskAwaiter, null);
 
-                    var res = config.GetType().GetProperty("Response").GetValue(config, null);
+                    var res = download.GetType().GetProperty("Response").GetValue(download, null);
                     var fileSize = Convert.ToInt64(res.GetType().GetProperty("Size").GetValue(res, null));
 
                     byte[] buffer = new byte[1024 * 1024 * 100];
-                    var readAsStreamTask = config.GetType().GetMethod("GetContentAsStreamAsync").Invoke(config, null);
+                    var readAsStreamTask = download.GetType().GetMethod("GetContentAsStreamAsync").Invoke(download, null);
                     var readAsStreamAwaiter = readAsStreamTask.GetType().GetMethod("GetAwaiter").Invoke(readAsStreamTask, null);
                     using (IDisposable stream = (IDisposable)readAsStreamAwaiter.GetType().GetMethod("GetResult").Invoke(readAsStreamAwaiter, null))
                     {
@@ -733,20 +733,20 @@ namespace Solvorio.Updater
         {
             dlgUpdate.ReportProgress(0, "Creating Database...");
 
-            Assembly behCAsm = Assembly.Load("Solvorio.AccessControl");
-            Type dbConfigType = behCAsm?.GetType("Solvorio.AccessControl.DBConfig");
+            Assembly accessControlAsm = Assembly.Load("Solvorio.AccessControl");
+            Type dbConfigType = accessControlAsm?.GetType("Solvorio.AccessControl.DBConfig");
             var dbConfig = dbConfigType.GetMethod("Instance").Invoke(null, null);
-            dbConfigType.GetEvent("Progress").AddMethod.Invoke(dbConfig, new object[] { new System.ComponentModel.CancelEventHandler((s, e3) =>
+            dbConfigType.GetEvent("Progress").AddMethod.Invoke(dbConfig, new object[] { new System.ComponentModel.CancelEventHandler((s, e) =>
             {
                 dlgUpdate.ReportProgress((int)dbConfigType.GetProperty("ProgressValue").GetValue(dbConfig), (string)dbConfigType.GetProperty("Status").GetValue(dbConfig));
             })});
             dbConfigType.GetMethod("Initialize").Invoke(dbConfig, new object[] { DatabaseInfo.ServerName, DatabaseInfo.DatabaseName, DatabaseInfo.UserId, DatabaseInfo.Password });
 
-            Assembly beCAsm = Assembly.Load("Solvorio.Common");
-            Type appConfigType = beCAsm?.GetType("Solvorio.Common.AppConfig");
+            Assembly commonAsm = Assembly.Load("Solvorio.Common");
+            Type appConfigType = commonAsm?.GetType("Solvorio.Common.AppConfig");
             appConfigType.GetProperty("AppPath").SetValue(null, appPath);
             var appConfig = appConfigType.GetMethod("Instance").Invoke(null, new object[] { false });
-            Type assConfigType = beCAsm?.GetType("Solvorio.Common.AssemblyConfig");
+            Type assemblyConfigType = commonAsm?.GetType("Solvorio.Common.AssemblyConfig");
             dbConfigType.GetMethod("RegisterAssembly").Invoke(dbConfig, new object[] { "Solvorio.Common", null });
             dbConfigType.GetMethod("RegisterAssembly").Invoke(dbConfig, new object[] { "Solvorio.AccessControl", "Solvorio.AccessControl.AccessMg" });
 
@@ -759,22 +759,22 @@ namespace Solvorio.Updater
         {
             dlgUpdate.ReportProgress(0, "Updating Database...");
 
-            Assembly behCAsm = Assembly.Load("Solvorio.AccessControl");
-            Type dbConfigType = behCAsm?.GetType("Solvorio.AccessControl.DBConfig");
+            Assembly accessControlAsm = Assembly.Load("Solvorio.AccessControl");
+            Type dbConfigType = accessControlAsm?.GetType("Solvorio.AccessControl.DBConfig");
             var dbConfig = dbConfigType.GetMethod("Instance").Invoke(null, null);
-            dbConfigType.GetEvent("Progress").AddMethod.Invoke(dbConfig, new object[] { new System.ComponentModel.CancelEventHandler((s, e3) =>
+            dbConfigType.GetEvent("Progress").AddMethod.Invoke(dbConfig, new object[] { new System.ComponentModel.CancelEventHandler((s, e) =>
             {
                 dlgUpdate.ReportProgress((int)dbConfigType.GetProperty("ProgressValue").GetValue(dbConfig), (string)dbConfigType.GetProperty("Status").GetValue(dbConfig));
             })});
             dbConfigType.GetMethod("Initialize").Invoke(dbConfig, new object[] { DatabaseInfo.ServerName, DatabaseInfo.DatabaseName, DatabaseInfo.UserId, DatabaseInfo.Password });
 
-            Assembly beCAsm = Assembly.Load("Solvorio.Common");
-            Type appConfigType = beCAsm?.GetType("Solvorio.Common.AppConfig");
+            Assembly commonAsm = Assembly.Load("Solvorio.Common");
+            Type appConfigType = commonAsm?.GetType("Solvorio.Common.AppConfig");
             appConfigType.GetProperty("AppPath").SetValue(null, appPath);
             var appConfig = appConfigType.GetMethod("Instance").Invoke(null, new object[] { false });
-            Type assConfigType = beCAsm?.GetType("Solvorio.Common.AssemblyConfig");
+            Type assemblyConfigType = commonAsm?.GetType("Solvorio.Common.AssemblyConfig");
             foreach (var assembly in (System.Collections.IEnumerable)appConfigType.GetProperty("Assemblies").GetValue(appConfig))
-                dbConfigType.GetMethod("RegisterAssembly").Invoke(dbConfig, new object[] { assConfigType.GetProperty("Name").GetValue(assembly), assConfigType.GetProperty("Class").GetValue(assembly) });
+                dbConfigType.GetMethod("RegisterAssembly").Invoke(dbConfig, new object[] { assemblyConfigType.GetProperty("Name").GetValue(assembly), assemblyConfigType.GetProperty("Class").GetValue(assembly) });
 
             dbConfigType.GetMethod("UpdateDBSchema").Invoke(dbConfig, null);
 
@@ -1162,11 +1162,11 @@ namespace Solvorio.Updater
                 {
                     try
                     {
-                        string updateFileFileName = targetPath;
-                        if (updateFileFileName.LastIndexOf(Path.DirectorySeparatorChar) < updateFileFileName.Length - 1)
-                            updateFileFileName += Path.DirectorySeparatorChar;
+                        string logFolder = targetPath;
+                        if (logFolder.LastIndexOf(Path.DirectorySeparatorChar) < logFolder.Length - 1)
+                            logFolder += Path.DirectorySeparatorChar;
 
-                        sw = File.CreateText(updateFileFileName + @"Updater.log");
+                        sw = File.CreateText(logFolder + @"Updater.log");
                         string headText = "Update log file; Log Date: " + DateTime.Now.ToString() + " Pattern: " + PATTERN;
                         sw.WriteLine(headText);
                         for (int i = 0; i < headText.Length; i++)
