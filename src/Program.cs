@@ -37,7 +37,7 @@ namespace Solvorio.Updater
                 foreach (string file in files)
                 {
                     string fileName = Path.GetFileName(file).ToLower();
-                    if (excludeFiles.Any(i => Path.GetFileName(i).ToLower() == fileName.ToLower()))
+                    if (excludeFiles.Any(i => Path.GetFileName(i).ToLower() == fileName))
                         continue;
 
                     if (fileName.EndsWith(".vshost.exe"))
@@ -92,7 +92,6 @@ namespace Solvorio.Updater
         {
             clearAtt(dst);
             System.IO.FileStream fs = null;
-            string fileName = System.IO.Path.GetFileName(dst);
             try
             {
                 fs = new System.IO.FileStream(dst, System.IO.FileMode.Create);
@@ -159,7 +158,6 @@ namespace Solvorio.Updater
         {
             dlgUpdate.ReportProgress(0, "Saving settings...");
             System.Data.SqlClient.SqlConnection conn = null;
-            System.Data.SqlClient.SqlDataReader dr = null;
 
             try
             {
@@ -233,8 +231,6 @@ namespace Solvorio.Updater
             }
             finally
             {
-                if (dr != null && !dr.IsClosed)
-                    dr.Close();
                 if (conn != null && conn.State == System.Data.ConnectionState.Open)
                     conn.Close();
             }
@@ -274,7 +270,7 @@ namespace Solvorio.Updater
                     if (existFileHash.Count > 0)
                         cmd1.CommandText += @" And Lower(Name+FileExtension+ContentHash) 
                         Not In (" + addFileHashParameters(cmd1, existFileHash) + ")";
-                    int cnt = cmd1.ExecuteNonQuery();
+                    cmd1.ExecuteNonQuery();
                 }
 
                 if (newFileHash.Count == 0)
@@ -561,7 +557,7 @@ namespace Solvorio.Updater
 
         public static bool isUpdateFile(string fileName)
         {
-            return Path.GetExtension(fileName).ToLower().Equals(".zip".ToLower())
+            return Path.GetExtension(fileName).ToLower().Equals(".zip")
                 || isUpdaterFile(fileName);
         }
 
@@ -614,7 +610,6 @@ namespace Solvorio.Updater
                 if (time != null)
                 {
                     cmd.CommandText = @"select id from versioninfo where [time]=@time";
-                    var par = cmd.CreateParameter();
                     cmd.Parameters.Add("@time", System.Data.SqlDbType.DateTime);
                     cmd.Parameters[0].Value = time;
                     verID = Convert.ToInt32(cmd.ExecuteScalar());
@@ -745,8 +740,7 @@ namespace Solvorio.Updater
             Assembly commonAsm = Assembly.Load("Solvorio.Common");
             Type appConfigType = commonAsm?.GetType("Solvorio.Common.AppConfig");
             appConfigType.GetProperty("AppPath").SetValue(null, appPath);
-            var appConfig = appConfigType.GetMethod("Instance").Invoke(null, new object[] { false });
-            Type assemblyConfigType = commonAsm?.GetType("Solvorio.Common.AssemblyConfig");
+            appConfigType.GetMethod("Instance").Invoke(null, new object[] { false });
             dbConfigType.GetMethod("RegisterAssembly").Invoke(dbConfig, new object[] { "Solvorio.Common", null });
             dbConfigType.GetMethod("RegisterAssembly").Invoke(dbConfig, new object[] { "Solvorio.AccessControl", "Solvorio.AccessControl.AccessMg" });
 
